@@ -45,9 +45,7 @@ namespace BpmStandIn {
                     } catch(Exception) {
                         return; // stopped
                     }
-                    lock(data) {
-                        Handle(context);
-                    }
+                    Handle(context);
                 }
             }) { IsBackground = true }.Start();
         }
@@ -112,7 +110,7 @@ namespace BpmStandIn {
 
         // queryFilter: STATE=<state> AND NAME IN ('a','b'), '' standing for a quote in a name
         private string GetNext(string queryFilter, string sortAttribute) {
-            Match filter = Regex.Match(queryFilter ?? "", @"^STATE=(\S+) AND NAME IN \((.*)\)$");
+            Match filter = Regex.Match(queryFilter, @"^STATE=(\S+) AND NAME IN \((.*)\)$");
             if(!filter.Success) {
                 return null;
             }
@@ -120,7 +118,7 @@ namespace BpmStandIn {
                 .Select(m => m.Groups[1].Value.Replace("''", "'")).ToList();
             JObject task = data["tasks"].Children<JObject>()
                 .Where(t => (string) t["state"] == filter.Groups[1].Value && names.Contains((string) t["name"]))
-                .OrderBy(t => (string) t[sortAttribute ?? ""], StringComparer.Ordinal)
+                .OrderBy(t => (string) t[sortAttribute], StringComparer.Ordinal)
                 .FirstOrDefault();
             if(task == null) {
                 return null;
