@@ -210,7 +210,14 @@ namespace IBM.RPA.MetaBot.WelroVel.Internal {
 
         public static BPMRESTClient Get(string hash) {
             GeneralUtils.LogEntry(CLASS_NAME, "Get", hash);
-            BPMRESTClient client = ALL_CLIENTS[hash].Pop();
+            Stack<BPMRESTClient> stackOfClients;
+            lock(ALL_CLIENTS) {
+                stackOfClients = ALL_CLIENTS[hash];
+            }
+            BPMRESTClient client;
+            lock(stackOfClients) {
+                client = stackOfClients.Pop();
+            }
             GeneralUtils.LogExit(CLASS_NAME, "Get", client);
             return client;
         }
@@ -270,7 +277,10 @@ namespace IBM.RPA.MetaBot.WelroVel.Internal {
 
         public static void Release(BPMRESTClient client) {
             GeneralUtils.LogEntry(CLASS_NAME, "Release", client);
-            Stack<BPMRESTClient> stackOfClients = ALL_CLIENTS[client.Hash];
+            Stack<BPMRESTClient> stackOfClients;
+            lock(ALL_CLIENTS) {
+                stackOfClients = ALL_CLIENTS[client.Hash];
+            }
             lock(stackOfClients) {
                 stackOfClients.Push(client);
             }
