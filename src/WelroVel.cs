@@ -35,7 +35,7 @@ namespace IBM.RPA.MetaBot.WelroVel {
                 dataObject = JObject.Parse(data);
             }
 
-            BPMRESTClient client = ((BPMRESTClientAndSettings) GetRESTClient(systemsJson, systemKey)).Client;
+            BPMRESTClient client = GetRESTClient(systemsJson, systemKey).Client;
 
             try {
                 await client.CompleteTaskAsync(tkiid, dataObject);
@@ -70,7 +70,7 @@ namespace IBM.RPA.MetaBot.WelroVel {
             }
 
             BPMRESTClientAndSettings clientAndSettings =
-                (BPMRESTClientAndSettings) GetRESTClient(systemsJson, systemKey);
+                GetRESTClient(systemsJson, systemKey);
             JObject settings = clientAndSettings.Settings;
             BPMRESTClient client = clientAndSettings.Client;
 
@@ -104,7 +104,7 @@ namespace IBM.RPA.MetaBot.WelroVel {
         }
 
 
-        private static object GetRESTClient(string systemsJson, string systemKey) {
+        private static BPMRESTClientAndSettings GetRESTClient(string systemsJson, string systemKey) {
             GeneralUtils.LogEntry(CLASS_NAME, "GetRESTClient", systemsJson == null ? "null" : "{...}", systemKey);
             GeneralUtils.CheckNotNull(systemsJson, "systemsJson");
             GeneralUtils.CheckNotNull(systemKey, "systemKey");
@@ -154,7 +154,7 @@ namespace IBM.RPA.MetaBot.WelroVel {
             GeneralUtils.CheckNotNull(systemKey, "systemKey");
             GeneralUtils.CheckNotNull(tkiid, "tkiid");
 
-            BPMRESTClient client = ((BPMRESTClientAndSettings) GetRESTClient(systemsJson, systemKey)).Client;
+            BPMRESTClient client = GetRESTClient(systemsJson, systemKey).Client;
 
             try {
                 TaskDetails response = await client.GetTaskDetailsAsync(tkiid);
