@@ -228,9 +228,9 @@ namespace IBM.RPA.MetaBot.WelroVel.Internal {
                 url += "/";
             }
 
-            string jsonString = url + "$%$" + username + "$%$" + password + "$%$" + skipSSLCertificateCheck.ToString();
-            byte[] jsonBytes = Encoding.UTF8.GetBytes(jsonString);
-            string hash = System.Convert.ToBase64String(new System.Security.Cryptography.SHA512Managed().ComputeHash(jsonBytes));
+            string hashInput = url + "$%$" + username + "$%$" + password + "$%$" + skipSSLCertificateCheck.ToString();
+            byte[] hashInputBytes = Encoding.UTF8.GetBytes(hashInput);
+            string hash = System.Convert.ToBase64String(new System.Security.Cryptography.SHA512Managed().ComputeHash(hashInputBytes));
             
             // Initialize the client if it does not exist in the pool
             Stack<BPMRESTClient> stackOfClients;
@@ -338,11 +338,11 @@ namespace IBM.RPA.MetaBot.WelroVel.Internal {
             JArray outputArray = new JArray();
             jsonData.Add("output", outputArray);
             if(outputData != null) {
-                foreach(JProperty input in outputData.Properties()) {
-                    JObject inputDict = new JObject();
-                    inputDict.Add("name", input.Name);
-                    inputDict.Add("data", input.Value);
-                    outputArray.Add(inputDict);
+                foreach(JProperty output in outputData.Properties()) {
+                    JObject outputDict = new JObject();
+                    outputDict.Add("name", output.Name);
+                    outputDict.Add("data", output.Value);
+                    outputArray.Add(outputDict);
                 }
             }
             
